@@ -1,0 +1,3 @@
+namespace TokenGUARD.Localization;
+
+public enum Lang { Fr, En }
