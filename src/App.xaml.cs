@@ -10,7 +10,7 @@ public partial class App : Application
     // Secret du jeton d'exemple, pris quand aucun jeton n'est passe.
     private const string DemoSecret = "tokenguard-demo-secret";
 
-    // Arguments : <jwt> [secret HMAC ou cle publique RSA/EC en PEM ou DER base64].
+    // Arguments : <jwt> [secret HMAC, ou cle publique RSA (PEM ou DER base64) ou EC (PEM)].
     private void OnStartup(object sender, StartupEventArgs e)
     {
         var token = e.Args.Length > 0 ? e.Args[0] : Jwt.CreateSampleHs256(DemoSecret);
