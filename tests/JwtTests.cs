@@ -125,6 +125,12 @@ public class JwtTests
         Assert.True(Has(r, FlagLevel.Warn, "Pas de claim 'aud'"));
         Assert.True(Has(r, FlagLevel.Warn, "Pas de claim 'iss'"));
         Assert.DoesNotContain(r.Flags, f => f.Level == FlagLevel.Good);
+
+        // Horodatages en millisecondes : hors des dates lisibles, le jeton est lu quand meme.
+        var ms = Decode("HS256", $$"""{"exp":{{now * 1000}},"nbf":{{now * 1000}},"iat":{{now * 1000}}}""");
+        Assert.Equal($"{now * 1000}", ms.Claims[0].Value);
+        Assert.StartsWith("Valide encore ", ms.ValiditySummary);
+        Assert.True(Has(ms, FlagLevel.Warn, "Pas encore valide"));
     }
 
     [Fact]

@@ -116,10 +116,11 @@ public static class Jwt
             var value = RenderValue(prop.Value);
             var note = ClaimNotes.TryGetValue(name, out var n) ? n : "";
 
-            // Horodatages : conversion lisible si numériques.
+            // Horodatages : conversion lisible si numériques et dans les dates représentables.
             if ((name == "exp" || name == "nbf" || name == "iat") &&
                 prop.Value.ValueKind == JsonValueKind.Number &&
-                prop.Value.TryGetInt64(out var epoch))
+                prop.Value.TryGetInt64(out var epoch) &&
+                epoch >= DateTimeOffset.MinValue.ToUnixTimeSeconds() && epoch <= DateTimeOffset.MaxValue.ToUnixTimeSeconds())
             {
                 var dt = DateTimeOffset.FromUnixTimeSeconds(epoch).ToLocalTime();
                 value = $"{epoch}  ({dt:yyyy-MM-dd HH:mm:ss})";
@@ -383,10 +384,11 @@ public static class Jwt
     {
         var row = r.Claims.FirstOrDefault(c => c.Name == name);
         if (row is null) return null;
-        // La valeur peut contenir "1700000000  (2023-...)", on prend le numérique initial.
+        // La valeur peut contenir "1700000000  (2023-...)", on prend le numérique initial,
+        // borné à la dernière date représentable (ex. horodatage en millisecondes).
         var digits = new string(row.Value.TakeWhile(char.IsDigit).ToArray());
         return long.TryParse(digits, System.Globalization.NumberStyles.Integer,
-            System.Globalization.CultureInfo.InvariantCulture, out var v) ? v : null;
+            System.Globalization.CultureInfo.InvariantCulture, out var v) ? Math.Min(v, DateTimeOffset.MaxValue.ToUnixTimeSeconds()) : null;
     }
 
     private static string Human(TimeSpan t)
