@@ -322,8 +322,8 @@ public static class Jwt
         var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         var header = "{\"alg\":\"HS256\",\"typ\":\"JWT\",\"kid\":\"demo-key-1\"}";
         var payload = "{\"iss\":\"https://login.microsoftonline.com/00000000-0000-0000-0000-000000000000/v2.0\"," +
-                      $"\"aud\":\"api://tokenguard-demo\",\"sub\":\"AAAAAAAAAAAAAAAAAAAAAA\",\"oid\":\"11111111-2222-3333-4444-555555555555\"," +
-                      $"\"tid\":\"00000000-0000-0000-0000-000000000000\",\"upn\":\"alex.martin@demo.example\"," +
+                      "\"aud\":\"api://tokenguard-demo\",\"sub\":\"AAAAAAAAAAAAAAAAAAAAAA\",\"oid\":\"11111111-2222-3333-4444-555555555555\"," +
+                      "\"tid\":\"00000000-0000-0000-0000-000000000000\",\"upn\":\"alex.martin@demo.example\"," +
                       "\"name\":\"Alex Martin\",\"scp\":\"User.Read Mail.Read\",\"roles\":[\"Reader\"]," +
                       $"\"amr\":[\"pwd\",\"mfa\"],\"ver\":\"2.0\",\"iat\":{now},\"nbf\":{now},\"exp\":{now + 3600}" + "}";
 
