@@ -24,7 +24,7 @@ public partial class GuardDialog : Window
         MessageText.Text = message;
         Glyph.Text = error ? "!" : "i";
 
-        var color = error ? (Brush)FindResource("Bad") : (Brush)FindResource("Accent");
+        var color = (Brush)FindResource(error ? "Bad" : "Accent");
         AccentBar.Background = color;
         Shield.Fill = color;
         OkButton.Background = color;
